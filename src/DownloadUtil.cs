@@ -21,7 +21,7 @@ namespace DownloadMoveServiceHelper
         private Thread _thread;
 
         /// <summary>
-        /// 実行中のダウンロードのID（無い時、取消された時はnull）
+        /// 実行中または最後のダウンロードのID（取消された時はnull）
         /// </summary>
         private string _currentId;
 
