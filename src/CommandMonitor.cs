@@ -140,8 +140,9 @@ namespace DownloadMoveService
                                     downloadUtil.CancelSecureDownload(Id);
                                 }
                             }
-                            catch (System.Exception)
+                            catch (System.Exception ex)
                             {
+                                eventLog1?.WriteEntry(ex.Message, EventLogEntryType.Error);
                             }
                         }
 
@@ -180,8 +181,9 @@ namespace DownloadMoveService
                                     downloadUtil.StartSecureDownload(srcPath, id);
                                 }
                             }
-                            catch (System.Exception)
+                            catch (System.Exception ex)
                             {
+                                eventLog1?.WriteEntry(ex.Message, EventLogEntryType.Error);
                             }
                         }
 
