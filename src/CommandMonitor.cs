@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 
 namespace DownloadMoveService
 {
@@ -140,7 +141,7 @@ namespace DownloadMoveService
                                     downloadUtil.CancelSecureDownload(Id);
                                 }
                             }
-                            catch (System.Exception ex)
+                            catch (Exception ex)
                             {
                                 eventLog1?.WriteEntry(ex.Message, EventLogEntryType.Error);
                             }
@@ -181,7 +182,7 @@ namespace DownloadMoveService
                                     downloadUtil.StartSecureDownload(srcPath, id);
                                 }
                             }
-                            catch (System.Exception ex)
+                            catch (Exception ex)
                             {
                                 eventLog1?.WriteEntry(ex.Message, EventLogEntryType.Error);
                             }
@@ -193,7 +194,7 @@ namespace DownloadMoveService
 
                 // The wait also runs while not initialized, so an uninitialized monitor idles
                 // rather than spinning.
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
             }
         }
 
